@@ -1,0 +1,32 @@
+using System.Collections;
+using UnityEngine;
+
+/// <summary>
+/// Renames this object and the objects of all its colliders to CharcoalBriquette(Clone) after 3 seconds
+/// </summary>
+public class HuntDollarSR : MonoBehaviour
+{
+    /// <summary>
+    /// WaitForSeconds counts scaled time. If the object is deactivated first, the rename never
+    /// happens.
+    /// </summary>
+    IEnumerator Start()
+    {
+        // Wait for 3 seconds
+        yield return new WaitForSeconds(3f);
+
+        string charcoalbboths = "CharcoalBriquette(Clone)";
+
+        // Rename this object
+        gameObject.name = charcoalbboths;
+        //iterate to all the chlidren and sets their names to CharcoalBriquette
+        Component[] components = GetComponentsInChildren<Collider>(true);
+        // Inactive children are included. Only objects carrying a collider are renamed, once for
+        // each collider they hold.
+        for (int i = 0; i < components.Length; i++)
+        {
+            Component component = components[i];
+            component.gameObject.name = charcoalbboths;
+        }
+    }
+}
