@@ -62,7 +62,7 @@ public class CryErosionDriver : MonoBehaviour
     {
         float burn = Mathf.Clamp01(Burn);
         // Unchanged values are skipped each frame. Restore and OnValidate force the write.
-        if (!force && Mathf.Approximately(burn, _lastApplied))
+        if (!force && burn == _lastApplied)
         {
             return;
         }

@@ -15,3 +15,43 @@ public abstract class SceneTest
 
     protected static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 1000), 1, 1000, false);
 }
+
+public static class SceneExtensions
+{
+    /// <summary>A particle system that emits nothing by itself, for the test to fill.</summary>
+    public static ParticleSystem QuietSystem(this GameObject go, bool world = true)
+    {
+        var ps = go.AddComponent<ParticleSystem>();
+        var main = ps.main;
+        main.simulationSpace = world ? ParticleSystemSimulationSpace.World : ParticleSystemSimulationSpace.Local;
+        main.startSpeed = 0f;
+        main.startLifetime = 10f;
+        var emission = ps.emission;
+        emission.enabled = false;
+        return ps;
+    }
+
+    public static ParticleSystem.Particle[] Particles(this ParticleSystem ps)
+    {
+        var buf = new ParticleSystem.Particle[ps.particleCount];
+        ps.GetParticles(buf);
+        return buf;
+    }
+
+    /// <summary>Emits one particle and puts it where the test wants it.</summary>
+    public static void Put(this ParticleSystem ps, Vector3 position, Vector3 velocity, float age = 0f, float lifetime = 10f)
+    {
+        ps.Emit(1);
+        var buf = ps.Particles();
+        ref var p = ref buf[buf.Length - 1];
+        p.position = position; p.velocity = velocity;
+        p.startLifetime = lifetime; p.remainingLifetime = lifetime - age;
+        ps.SetParticles(buf, buf.Length);
+    }
+
+    public static Camera MainCamera(this GameObject go)
+    {
+        go.tag = "MainCamera";
+        return go.AddComponent<Camera>();
+    }
+}

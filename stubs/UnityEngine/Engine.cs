@@ -309,6 +309,8 @@ namespace UnityEngine
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly || !Serialized(f)) continue;
                     object v = CloneValue(f.GetValue(src), map);
+                    // Serialization leaves no null array: an unset one comes back empty.
+                    if (v == null && f.FieldType.IsArray) v = Array.CreateInstance(f.FieldType.GetElementType(), 0);
                     if (v != Skip) f.SetValue(dst, v);
                 }
         }
