@@ -13,6 +13,10 @@ public abstract class SceneTest
         return go;
     }
 
+    /// <summary>Vectors equal within a millimetre.</summary>
+    protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
+        Xunit.Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
+
     protected static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 1000), 1, 1000, false);
 }
 
