@@ -20,12 +20,14 @@ namespace FistVR
         public virtual void BeginInteraction(FVRViveHand hand)
         {
             m_hand = hand;
+            hand.CurrentInteractable = this;
             IsHeld = true;
         }
 
         /// <summary>The hand lets go.</summary>
         public virtual void ForceBreakInteraction()
         {
+            if (m_hand != null && m_hand.CurrentInteractable == this) m_hand.CurrentInteractable = null;
             m_hand = null;
             IsHeld = false;
         }
@@ -58,6 +60,8 @@ namespace FistVR
     public class FVRViveHand : MonoBehaviour
     {
         public HapticBuzzerProfiles Buzzer = new HapticBuzzerProfiles();
+        /// <summary>What the hand holds.</summary>
+        public FVRInteractiveObject CurrentInteractable;
         /// <summary>The last profile buzzed, for the host to read.</summary>
         public FVRHapticBuzzProfile LastBuzz { get; private set; }
         public void Buzz(FVRHapticBuzzProfile profile) => LastBuzz = profile;

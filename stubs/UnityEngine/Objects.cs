@@ -39,6 +39,9 @@ namespace UnityEngine
             return original is Component oc ? (T)(Object)clone.GetComponent(oc.GetType()) : (T)(Object)clone;
         }
 
+        /// <summary>Every such component on an active object in the scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => EngineHost.Live<T>().ToArray();
+
         /// <summary>Destroyed at the end of the frame.</summary>
         public static void Destroy(Object obj) => EngineHost.QueueDestroy(obj);
         public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);

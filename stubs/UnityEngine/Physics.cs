@@ -128,6 +128,8 @@ namespace UnityEngine
             if (ignore) s_ignoredPairs.Add(Pair(a, b)); else s_ignoredPairs.Remove(Pair(a, b));
         }
 
+        public static bool GetIgnoreCollision(Collider a, Collider b) => s_ignoredPairs.Contains(Pair(a, b));
+
         /// <summary>The project's collision matrix: colliders on these layers never touch (queries still see them).</summary>
         public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
         {

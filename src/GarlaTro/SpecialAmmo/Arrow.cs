@@ -371,6 +371,7 @@ namespace GarlaTro.SpecialAmmo
 
             // The sweep runs before drag, so a hit uses the speed the arrow arrived at.
             if (SweepForHit(vel)) return;       // resolved this frame's flight into a hit
+            vel = RootRigidbody.velocity;       // keeps the speed lost to panes passed on the way
 
             // v^2 air resistance
             float speed = vel.magnitude;
