@@ -299,7 +299,7 @@ public class ArrowTests : SceneTest
         Assert.Equal(PowerUpIntensity.Medium, power.Intensity);
         Assert.Equal(PowerUpDuration.Short, power.Duration);
         Assert.True(power.IsPuke && power.IsInverted);
-        Assert.Equal(Sosig.SosigBodyState.InControl, guard.BodyState);
+        Assert.Equal(Sosig.SosigBodyState.Alive, guard.BodyState);
         Assert.Equal(Sosig.SosigBodyState.Dead, zombie.BodyState);
     }
 

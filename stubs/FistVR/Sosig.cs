@@ -5,9 +5,10 @@ using UnityEngine;
 
 namespace FistVR
 {
-    public enum PowerupType { Health, QuadDamage, InfiniteAmmo, Invincibility, GhostMode, FarOutMeat, MuscleMeat, HomeTown, SnakeEye, Blort, Regen, Cyclops, SpeedUp, Unfeeling, Debuff }
-    public enum PowerUpIntensity { High, Medium, Low }
-    public enum PowerUpDuration { Full, Short, VeryShort, Blip, SuperLong }
+    // Only the values that src/ names.
+    public enum PowerupType { Regen }
+    public enum PowerUpIntensity { Medium }
+    public enum PowerUpDuration { Short }
 
     public class SosigSpeechSet : ScriptableObject { }
 
@@ -28,7 +29,7 @@ namespace FistVR
 
     public class Sosig : MonoBehaviour
     {
-        public enum SosigBodyState { InControl, Ballistic, Dead }
+        public enum SosigBodyState { Alive, Dead }
 
         public SosigBodyState BodyState;
         public List<SosigLink> Links = new List<SosigLink>();
@@ -55,7 +56,7 @@ namespace FistVR
 
     public class SosigLink : MonoBehaviour, IFVRDamageable
     {
-        public enum SosigBodyPart { Head, Torso, UpperLink, LowerLink }
+        public enum SosigBodyPart { Head, Torso }
 
         public Sosig S;
         public Rigidbody R;

@@ -22,8 +22,7 @@ namespace UnityEngine
     public struct PlayedSound
     {
         public AudioClip clip;
-        public float volume, pitch, time;
-        public bool oneShot;
+        public float volume, pitch;
     }
 
     public class AudioSource : Behaviour
@@ -63,7 +62,7 @@ namespace UnityEngine
             if (clip == null || !isActiveAndEnabled) return;
             m_playing = true;
             m_playEnd = Time.time + Duration(clip);
-            m_played.Add(new PlayedSound { clip = clip, volume = volume, pitch = pitch, time = Time.time });
+            m_played.Add(new PlayedSound { clip = clip, volume = volume, pitch = pitch });
         }
 
         public void Stop()
@@ -77,7 +76,7 @@ namespace UnityEngine
         {
             if (c == null || !isActiveAndEnabled) return;
             m_oneShotEnds.Add(Time.time + Duration(c));
-            m_played.Add(new PlayedSound { clip = c, volume = volume * volumeScale, pitch = pitch, time = Time.time, oneShot = true });
+            m_played.Add(new PlayedSound { clip = c, volume = volume * volumeScale, pitch = pitch });
         }
 
         internal override void EngineEnable()

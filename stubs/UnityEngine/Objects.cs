@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None, HideAndDontSave }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
@@ -155,7 +155,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value); }
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
         public Transform GetChild(int i) => m_children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -195,7 +194,7 @@ namespace UnityEngine
             get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
             set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;

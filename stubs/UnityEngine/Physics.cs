@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
@@ -31,7 +31,6 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; internal set; }
         /// <summary>The other body, or null for a static collider.</summary>
         public Rigidbody rigidbody { get; internal set; }
-        public Collider collider { get; internal set; }
         public ContactPoint[] contacts { get; internal set; }
     }
 
@@ -371,10 +370,10 @@ namespace UnityEngine
                         var key = Pair(own, other);
                         touching.Add(key);
                         if (s_touching.Contains(key)) continue;
-                        Notify(rb.gameObject, new Collision { relativeVelocity = relative, rigidbody = otherRb, collider = other,
+                        Notify(rb.gameObject, new Collision { relativeVelocity = relative, rigidbody = otherRb,
                             contacts = new[] { new ContactPoint { point = point, normal = n } } });
                         Notify(otherRb != null ? otherRb.gameObject : other.gameObject, new Collision { relativeVelocity = relative,
-                            rigidbody = rb, collider = own, contacts = new[] { new ContactPoint { point = point, normal = -n } } });
+                            rigidbody = rb, contacts = new[] { new ContactPoint { point = point, normal = -n } } });
                     }
             }
             s_touching = touching;

@@ -86,34 +86,21 @@ namespace UnityEngine
         public Vector3[] vertices { get; private set; } = new Vector3[0];
         public Vector2[] uv { get; private set; } = new Vector2[0];
         public Color32[] colors32 { get; private set; } = new Color32[0];
-        public Vector3[] normals { get; private set; } = new Vector3[0];
-        public Vector4[] tangents { get; private set; } = new Vector4[0];
         public int[] triangles { get; private set; } = new int[0];
-        public Bounds bounds { get; private set; }
 
         public void MarkDynamic() { }
         public void Clear()
         {
-            vertices = new Vector3[0]; uv = new Vector2[0]; colors32 = new Color32[0];
-            normals = new Vector3[0]; tangents = new Vector4[0]; triangles = new int[0];
+            vertices = new Vector3[0]; uv = new Vector2[0]; colors32 = new Color32[0]; triangles = new int[0];
         }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uv = v.ToArray();
         public void SetColors(List<Color32> v) => colors32 = v.ToArray();
-        public void SetNormals(List<Vector3> v) => normals = v.ToArray();
-        public void SetTangents(List<Vector4> v) => tangents = v.ToArray();
+        // Lighting data and bounds serve only the renderer, which is not rebuilt.
+        public void SetNormals(List<Vector3> v) { }
+        public void SetTangents(List<Vector4> v) { }
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0) { bounds = default; return; }
-            Vector3 min = vertices[0], max = vertices[0];
-            foreach (Vector3 v in vertices)
-            {
-                min = new Vector3(Mathf.Min(min.x, v.x), Mathf.Min(min.y, v.y), Mathf.Min(min.z, v.z));
-                max = new Vector3(Mathf.Max(max.x, v.x), Mathf.Max(max.y, v.y), Mathf.Max(max.z, v.z));
-            }
-            bounds = new Bounds((min + max) * 0.5f, max - min);
-        }
+        public void RecalculateBounds() { }
     }
 
     public struct DrawCall
@@ -135,7 +122,7 @@ namespace UnityEngine
             s_drawCalls.Add(new DrawCall { mesh = mesh, matrix = matrix, material = material, layer = layer });
     }
 
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1 }
 
     public class Camera : Behaviour
     {
