@@ -18,13 +18,16 @@ public class ParticleAffectorTests : SceneTest
     public void Spawn_shaping_places_births_on_the_beam_and_adds_spawn_velocity_once()
     {
         var dest = Make("Dest", new Vector3(4f, 0f, 0f)).transform;
-        var (ps, _) = Spawn(c =>
+        var (ps, coord) = Spawn(c =>
         {
             c.HasBeam = true;
             c.Beam.DestTransform = dest;
+            c.Beam.HasLine = true;
             c.VelocityExtras = new[] { new ParticleAffectorCoordinator.VelocityExtraEntry { Direction = Vector3.up, SpeedMin = 3f, SpeedMax = 3f } };
         });
         ps.Emit(3);
+        var line = coord.GetComponent<LineRenderer>();
+        Assert.Equal(new Vector3(4f, 0f, 0f), line.GetPosition(1));
 
         EngineHost.Step();
         var born = ps.Particles();
