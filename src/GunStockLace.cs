@@ -54,7 +54,7 @@ public class GunStockLace : MonoBehaviour
         ClampToMaxAngle();
 
         // Apply rotation
-        transform.rotation = Quaternion.FromToRotation(Vector3.down, pendulumDirection) * baseRotation;
+        transform.rotation = Quaternion.FromToRotation(restDirection, pendulumDirection) * baseRotation;
     }
 
     void HandleCollisionLimits()

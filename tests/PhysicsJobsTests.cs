@@ -8,6 +8,9 @@ public class PhysicsJobsTests : SceneTest
     {
         var free = Make("FreeStock").AddComponent<GunStockLace>();
         var walled = Make("WalledStock", new Vector3(10f, 0f, 0f)).AddComponent<GunStockLace>();
+        var tilted = Make("TiltedStock", new Vector3(-10f, 0f, 0f)).AddComponent<GunStockLace>();
+        tilted.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
+        tilted.maxDeviationAngle = 20f;
         free.collisionMask = walled.collisionMask = 1 << 19;
         var wall = Make("Wall", new Vector3(10f, -0.5f, -0.3f));
         wall.layer = 19;
@@ -27,6 +30,7 @@ public class PhysicsJobsTests : SceneTest
         Assert.True(freeMin < -0.3f, $"free lace tip reached z {freeMin}");
         Assert.True(walledMin > -0.24f, $"walled lace tip reached z {walledMin}");
         Assert.True(maxAngle > 40f && maxAngle < 45.01f, $"max angle {maxAngle}");
+        Assert.Equal(10f, Vector3.Angle(Vector3.down, -tilted.transform.up), 1);
     }
 
     [Fact]
