@@ -376,6 +376,7 @@ public class ArrowTests : SceneTest
         Assert.Equal(2.8f, arrow.TipPoint.position.z, 2);
         Assert.Same(torso.transform, arrow.transform.parent);
         Assert.Equal(new[] { 3000f, 500f }, torso.Hits.Select(h => h.Dam_Piercing).ToArray());
+        Assert.Equal(torso.transform.position.z - 0.095f, sosig.Bleeds.Single().Point.z, 3);
 
         UnityEngine.Object.Destroy(torso.gameObject);
         EngineHost.Step();

@@ -940,7 +940,10 @@ namespace GarlaTro.SpecialAmmo
             // The pin point is 5 mm under the surface, along the hit normal.
             Vector3 pinPoint = cpPoint - cpNormal * 0.005f;
             DamageForPin(hitCollider, link.R, pinPoint, dir);
+            // Impale may move the link, so the entry point is carried along in its local space.
+            Vector3 pinLocal = link.transform.InverseTransformPoint(pinPoint);
             Impale(link, pinPoint, dir, speed);
+            pinPoint = link.transform.TransformPoint(pinLocal);
 
             m_stuckLink = link;
             // Depth is measured from the placed tip, and at least 5 cm, so bleed and pull-out
