@@ -82,8 +82,9 @@ public class CustomWaggleJoint : MonoBehaviour
         // axis and within the angle limits.
         particlePos = ProjectOnHinge(tentativePosition, pivotPoint.position, hingeAxis, hingeDirection, distanceLimit, effectiveAngleMin, effectiveAngleMax);
         // Velocity is taken from the constrained move, so motion past a limit is lost rather than
-        // stored.
-        particleVel = (particlePos - _particlePos) / deltaTime;
+        // stored. A paused frame (no time passed) keeps the velocity it had.
+        if (deltaTime > 0f)
+            particleVel = (particlePos - _particlePos) / deltaTime;
         if (hingeGraphic != null)
             hingeGraphic.rotation = Quaternion.LookRotation(particlePos - pivotPoint.position, hingeAxis) * Quaternion.Euler(hingeGraphicRotationOffset);
     }

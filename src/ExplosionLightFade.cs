@@ -26,8 +26,11 @@ public class ExplosionLightFade : MonoBehaviour
 
     private void OnEnable()
     {
-        // The fade restarts each time the component is enabled, so a pooled light replays it.
+        // The fade restarts each time the component is enabled, so a pooled light replays it. The
+        // light that the finished fade switched off comes back on.
         startTime = Time.time;
+        if (Light != null)
+            Light.enabled = true;
     }
 
     private void Update()

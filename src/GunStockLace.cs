@@ -39,8 +39,9 @@ public class GunStockLace : MonoBehaviour
         Vector3 gravityTorque = Vector3.Cross(pendulumDirection.normalized, Vector3.down) * gravity / length;
 
         // Add bounce from physical displacement
-        Vector3 positionBasedAccel = deltaPos * 10f / dt; // tune 10f for strength
-        // deltaPos / dt is the pivot's velocity, so the push grows with how fast the gun moves.
+        Vector3 positionBasedAccel = Vector3.Cross(deltaPos, pendulumDirection.normalized) * 10f / dt; // tune 10f for strength
+        // deltaPos / dt is the pivot's velocity, so the push grows with how fast the gun moves. The
+        // cross product turns it into a spin that swings the tip back, against the motion.
         angularVelocity += (gravityTorque + positionBasedAccel) * dt;
         // Per-step factor: damping 0.05 at dt 0.02 keeps 0.999 of the spin.
         angularVelocity *= Mathf.Clamp01(1f - damping * dt);
@@ -67,7 +68,7 @@ public class GunStockLace : MonoBehaviour
 
             // Turn onto the wall's plane and drop the spin into the wall
             pendulumDirection = Vector3.RotateTowards(pendulumDirection, reflected, angle * Mathf.Deg2Rad, 0f);
-            angularVelocity = Vector3.ProjectOnPlane(angularVelocity, wallNormal);
+            angularVelocity = Vector3.ProjectOnPlane(angularVelocity, Vector3.Cross(pendulumDirection, wallNormal));
         }
     }
 

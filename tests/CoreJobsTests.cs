@@ -93,6 +93,9 @@ public class CoreJobsTests : SceneTest
 
         EngineHost.Step();
         float early = Vector3.Angle(Vector3.forward, graphic.forward);
+        EngineHost.Step(0f);
+        EngineHost.Step(0f);
+        Assert.Equal(early, Vector3.Angle(Vector3.forward, graphic.forward), 3);
         EngineHost.Run(2f);
 
         Assert.InRange(early, 0.01f, 29f);

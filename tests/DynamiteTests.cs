@@ -183,6 +183,7 @@ public class DynamiteTests : SceneTest
         fuse.Sensitivity.DetonateOnDamage = true;
         item.QuickbeltSlot = Make("Slot").AddComponent<FVRQuickBeltSlot>();
         item.Damage(Hit(Damage.DamageClass.Projectile, blunt: 500f));
+        fuse.Damage(Hit(Damage.DamageClass.Projectile, blunt: 500f));
         Assert.False(fuse.HasExploded || fuse.IsIgnited());
         fuse.Sensitivity.WorksInQuickbelt = true;
         item.Damage(Hit(Damage.DamageClass.Projectile, blunt: 500f));

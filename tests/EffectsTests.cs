@@ -191,6 +191,11 @@ public class EffectsTests : SceneTest
         EngineHost.Run(0.6f);
         Assert.False(light.enabled);
         Assert.False(go.GetComponent<ExplosionLightFade>().enabled);
+
+        go.GetComponent<ExplosionLightFade>().enabled = true;
+        EngineHost.Run(0.5f);
+        Assert.True(light.enabled);
+        Assert.Equal(2.8f, light.intensity, 2);
     }
 
     [Fact]

@@ -12,23 +12,25 @@ public class PhysicsJobsTests : SceneTest
         tilted.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
         tilted.maxDeviationAngle = 20f;
         free.collisionMask = walled.collisionMask = 1 << 19;
-        var wall = Make("Wall", new Vector3(10f, -0.5f, -0.3f));
+        var wall = Make("Wall", new Vector3(9.7f, -0.5f, 0f));
         wall.layer = 19;
-        wall.AddComponent<BoxCollider>().size = new Vector3(10f, 2f, 0.2f);
+        wall.AddComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 10f);
 
-        float freeMin = 0f, walledMin = 0f, maxAngle = 0f;
+        float freeMin = 0f, walledMin = 0f, maxAngle = 0f, sideways = 0f;
         EngineHost.Step();
         for (int i = 0; i < 50; i++)
         {
-            foreach (var lace in new[] { free, walled }) lace.transform.position += new Vector3(2f * 0.02f, 0f, 0f);
+            foreach (var moved in new[] { free.transform, walled.transform, wall.transform }) moved.position += new Vector3(2f * 0.02f, 0f, 0f);
             EngineHost.Step();
-            freeMin = Mathf.Min(freeMin, -free.transform.up.z * free.length);
-            walledMin = Mathf.Min(walledMin, -walled.transform.up.z * walled.length);
+            freeMin = Mathf.Min(freeMin, -free.transform.up.x * free.length);
+            walledMin = Mathf.Min(walledMin, -walled.transform.up.x * walled.length);
+            sideways = Mathf.Max(sideways, Mathf.Abs(free.transform.up.z));
             maxAngle = Mathf.Max(maxAngle, Vector3.Angle(Vector3.down, -free.transform.up));
         }
 
-        Assert.True(freeMin < -0.3f, $"free lace tip reached z {freeMin}");
-        Assert.True(walledMin > -0.24f, $"walled lace tip reached z {walledMin}");
+        Assert.True(freeMin < -0.3f, $"free lace tip trailed to x {freeMin}");
+        Assert.True(sideways < 1e-3f, $"free lace swung sideways by {sideways}");
+        Assert.True(walledMin > -0.24f, $"walled lace tip reached x {walledMin}");
         Assert.True(maxAngle > 40f && maxAngle < 45.01f, $"max angle {maxAngle}");
         Assert.Equal(10f, Vector3.Angle(Vector3.down, -tilted.transform.up), 1);
     }

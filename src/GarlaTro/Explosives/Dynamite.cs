@@ -257,10 +257,12 @@ namespace GarlaTro.Explosives
 
         void IFVRDamageable.Damage(Damage dam)
         {
-            // Vanilla rule: any heat, or more than 100 kinetic, lights the fuse from HeatStartF.
+            // Vanilla rule: any heat, or more than 100 kinetic, lights the fuse from HeatStartF,
+            // never in a quickbelt slot.
             if (ReceiveDamage(dam)) return;
 
-            if (dam != null && (dam.Dam_Thermal > 0f || dam.Dam_TotalKinetic > 100f))
+            if (dam != null && (Dynamite == null || Dynamite.QuickbeltSlot == null)
+                && (dam.Dam_Thermal > 0f || dam.Dam_TotalKinetic > 100f))
                 IgniteFromHeat(HeatStartF);
         }
 
@@ -336,8 +338,8 @@ namespace GarlaTro.Explosives
             // the rest is the fire-tip animation
             int count = JointPos.Length;
             int from = Mathf.Clamp(Mathf.FloorToInt(tick * count), 0, count - 1);
-            int to   = Mathf.Clamp(Mathf.RoundToInt(tick * count), 0, count - 1);
-            FuseFire.transform.position = Vector3.Lerp(JointPos[from].position, JointPos[to].position, tick);
+            int to   = Mathf.Clamp(from + 1, 0, count - 1);
+            FuseFire.transform.position = Vector3.Lerp(JointPos[from].position, JointPos[to].position, tick * count - from);
             // The fuse material's _DissolveCutoff tracks burn progress from 0 to 1.
             FuseRend.material.SetFloat("_DissolveCutoff", tick);
         }
