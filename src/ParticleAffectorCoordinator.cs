@@ -458,9 +458,9 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
         bool needFaceViewer = HasFacingFade || HasPixelClamp || FreeVelocityOrient;
         Camera viewer = needFaceViewer ? ResolveViewerCamera() : null;
-        // Local-space systems are converted to world space for the camera tests.
-        bool psLocal = (HasFacingFade || HasPixelClamp) &&
-                       Ps.main.simulationSpace != ParticleSystemSimulationSpace.World;
+        // Local-space systems are converted to world space for the camera tests, and gravity and
+        // vortex targets into the system's space.
+        bool psLocal = Ps.main.simulationSpace != ParticleSystemSimulationSpace.World;
         bool aligned = false;
         float aPos = 0f;
         Camera aligner = HasAlignRotation ? ResolveViewerCamera() : null;
@@ -597,6 +597,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     // falls back to up.
                     Vector3 dirWorld = g.Axis.sqrMagnitude > 1e-6f ? g.Axis.normalized : Vector3.up;
                     Vector3 axisWorld = emitRot * dirWorld;
+                    if (psLocal) { point = transform.InverseTransformPoint(point); axisWorld = _inverseShapeAim * dirWorld; }
                     // With Decay 0 or less there is no falloff, so the full Accel applies at any
                     // distance. Example: Accel 10, Decay 2 and distance 2 give 10 / (1 + 4/4) = 5.
                     float decayEv = g.Decay > 0f ? 1f / (g.Decay * g.Decay) : 0f;
@@ -634,6 +635,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     Vector3 point = v.Target != null ? v.Target.position : transform.position;
                     Vector3 dirWorld = v.Axis.sqrMagnitude > 1e-6f ? v.Axis.normalized : Vector3.up;
                     Vector3 axisWorld = emitRot * dirWorld;
+                    if (psLocal) { point = transform.InverseTransformPoint(point); axisWorld = _inverseShapeAim * dirWorld; }
                     float decay = v.Decay > 0f ? 1f / (v.Decay * v.Decay) : 0f;
                     Vector3 v2ov = pos - point;
                     Vector3 ax = axisWorld * Vector3.Dot(axisWorld, v2ov);
@@ -798,11 +800,24 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                 // A minimum of 0 or less falls back to 4 px.
                 float minPx = PixelSizeMin > 0f ? PixelSizeMin : 4f;
                 float screenH = Screen.height;
-                // Example: fieldOfView 60 and a screen height of 1080 give rcp about 0.000485.
-                // Size 1 at depth 10 then covers about 206 px.
-                float rcp = screenH > 1f ? viewer.fieldOfView * Mathf.Deg2Rad / screenH * 0.5f : 0f;
+                // rcp is the world size of one pixel at depth 1. Example: fieldOfView 60 and a
+                // screen height of 1080 give rcp about 0.00107. Size 1 at depth 10 then covers about
+                // 94 px.
+                float rcp = screenH > 1f ? 2f * Mathf.Tan(viewer.fieldOfView * Mathf.Deg2Rad * 0.5f) / screenH : 0f;
                 if (rcp > 1e-9f)
                 {
+                    // Without facing fade, the unmodified size and alpha are kept at first sight
+                    // here, so the clamp starts from them each frame and does not compound.
+                    if (!HasFacingFade)
+                    {
+                        Vector2 pb;
+                        if (!_facingBase.TryGetValue(buffer[i].randomSeed, out pb))
+                            _facingBase[buffer[i].randomSeed] = pb = new Vector2(buffer[i].startSize, buffer[i].startColor.a);
+                        buffer[i].startSize = pb.x;
+                        Color32 c1 = buffer[i].startColor;
+                        c1.a = (byte)pb.y;
+                        buffer[i].startColor = c1;
+                    }
                     Vector3 pw = psLocal ? transform.TransformPoint(pos) : pos;
                     // camera-space depth
                     float zD = Vector3.Dot(pw - viewer.transform.position, viewer.transform.forward);
@@ -830,8 +845,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
         Ps.SetParticles(buffer, m);
 
-        // Drop facing bases of dead particles once the map outgrows the alive count.
-        if (HasFacingFade && _facingBase.Count > m * 2 + 16)
+        // Drop facing and pixel-clamp bases of dead particles once the map outgrows the alive count.
+        if ((HasFacingFade || HasPixelClamp) && _facingBase.Count > m * 2 + 16)
         {
             _facingPrune.Clear();
             foreach (var kv in _facingBase)

@@ -67,10 +67,18 @@ public class ParticleAffectorTests : SceneTest
         var well = Make("Well", new Vector3(0f, 0f, 10f)).transform;
         var (pull, _) = Spawn(c =>
             c.GravityEntries = new[] { new ParticleAffectorCoordinator.GravityEntry { Accel = 5f, Decay = 10f, UseAxis = true, Axis = Vector3.up, Target = well } });
+        var (local, localCoord) = Spawn(c =>
+            c.GravityEntries = new[] { new ParticleAffectorCoordinator.GravityEntry { Accel = 5f, Target = well } });
+        var localMain = local.main;
+        localMain.simulationSpace = ParticleSystemSimulationSpace.Local;
+        localCoord.transform.position = well.position;
         fall.Emit(1);
         pull.Put(new Vector3(0f, 3f, 0f), Vector3.zero);
+        local.Put(new Vector3(0f, 3f, 0f), Vector3.zero);
 
         EngineHost.Run(1f);
+
+        Near(new Vector3(0f, -5f, 0f), local.Particles()[0].velocity, 0.01f);
 
         Near(new Vector3(0f, -5f, 0f), fall.Particles()[0].velocity);
         Assert.True(fall.Particles()[0].position.y < -2f);
@@ -91,6 +99,15 @@ public class ParticleAffectorTests : SceneTest
         Vector3 v = ps.Particles()[0].velocity;
         Assert.Equal(2f, v.magnitude, 1);
         Assert.True(Mathf.Abs(Vector3.Dot(v.normalized, (ps.Particles()[0].position).normalized)) < 0.2f);
+
+        var (local, localCoord) = Spawn(c =>
+            c.VortexEntries = new[] { new ParticleAffectorCoordinator.VortexEntry { Speed = 2f, Axis = Vector3.up, Drag = 50f } });
+        var localMain = local.main;
+        localMain.simulationSpace = ParticleSystemSimulationSpace.Local;
+        localCoord.transform.position = new Vector3(5f, 0f, 0f);
+        local.Put(new Vector3(1f, 0f, 0f), Vector3.zero);
+        EngineHost.Run(0.2f);
+        Assert.True(Mathf.Abs(Vector3.Dot(local.Particles()[0].velocity.normalized, local.Particles()[0].position.normalized)) < 0.2f);
 
         var (slow, _) = Spawn(c => { c.HasDragCurve = true; c.DragCurve = new AnimationCurve(new Keyframe(0f, 1f)); });
         slow.Put(Vector3.zero, new Vector3(10f, 0f, 0f));
@@ -119,12 +136,13 @@ public class ParticleAffectorTests : SceneTest
         var buf = ps.Particles(); buf[0].startSize = 0.001f; ps.SetParticles(buf, 1);
 
         EngineHost.Step();
-        float rcp = 60f * Mathf.Deg2Rad / 1080f * 0.5f;
+        float rcp = 2f * Mathf.Tan(30f * Mathf.Deg2Rad) / 1080f;
         Assert.Equal(4f * 10f * rcp, ps.Particles()[0].startSize, 5);
         Assert.False(rend.enabled);
         cam.transform.position = new Vector3(0f, 0f, -3f);
         EngineHost.Step();
         Assert.True(rend.enabled);
+        Assert.Equal(4f * 3f * rcp, ps.Particles()[0].startSize, 5);
     }
 
     [Fact]

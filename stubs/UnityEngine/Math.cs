@@ -23,6 +23,7 @@ namespace UnityEngine
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
+        public static float Tan(float v) => (float)Math.Tan(v);
         public static float Pow(float v, float p) => (float)Math.Pow(v, p);
         public static float Exp(float v) => (float)Math.Exp(v);
         public static float Floor(float v) => (float)Math.Floor(v);
