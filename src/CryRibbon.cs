@@ -402,7 +402,8 @@ public class CryRibbon : MonoBehaviour
         for (int i = 0; i < count; i++)
             m_liveSeeds.Add(m_ownBuf[i].randomSeed);
         m_prune.Clear();
-        foreach (KeyValuePair<uint, SeedInfo> entry in m_vertSlot)
+        // Every slotted seed was first seen, so this also drops seeds that died before a slot.
+        foreach (KeyValuePair<uint, int> entry in m_seedFirstFrame)
         {
             if (!m_liveSeeds.Contains(entry.Key))
                 m_prune.Add(entry.Key);

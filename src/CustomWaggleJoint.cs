@@ -12,7 +12,7 @@ public class CustomWaggleJoint : MonoBehaviour
     public float springApproachRate = 0.95f;
     public float onHitLimitCooldown = 0.05f;
     public Vector3 waggleAxis = Vector3.up;
-    public Vector3 rotationAxis = Vector3.up;
+    public Vector3 rotationAxis = Vector3.right;
 	public bool invertWaggleAxis;
     public Transform hingeGraphic;
     public Vector3 hingeGraphicRotationOffset;
