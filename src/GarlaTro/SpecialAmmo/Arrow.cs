@@ -118,8 +118,8 @@ namespace GarlaTro.SpecialAmmo
         public string[] InstantKillSpeechSets;
 
         public bool PoisonOnHit = false;
-        public FistVR.PowerUpIntensity PoisonIntensity = FistVR.PowerUpIntensity.Medium;
-        public FistVR.PowerUpDuration PoisonDuration = FistVR.PowerUpDuration.Short;
+        public PowerUpIntensity PoisonIntensity = PowerUpIntensity.Medium;
+        public PowerUpDuration PoisonDuration = PowerUpDuration.Short;
         [Tooltip("Makes the sosig vomit for the duration (the poison bomb's smoke does).")]
         public bool PoisonVomit = true;
 
@@ -306,7 +306,7 @@ namespace GarlaTro.SpecialAmmo
             // are restored, then the holder is told while it is still known.
             UnhookAnchor();
             RemovePin();
-            ReleaseStuckJoint();
+            RestoreColliderLayers();
             m_stuckLink = null;
             m_pinWall = null;
             if (Holder != null) Holder.SendMessage("ArrowUnnocked", this, SendMessageOptions.DontRequireReceiver);
@@ -995,12 +995,12 @@ namespace GarlaTro.SpecialAmmo
 
         /// <summary>Pins the link to a wall behind it, or joins it to a second sosig's link behind it, or with
         /// nothing close behind kills it and shoves it along the shot.</summary>
-        void Impale(FistVR.SosigLink l, Vector3 hitPoint, Vector3 castDir, float speed)
+        void Impale(SosigLink l, Vector3 hitPoint, Vector3 castDir, float speed)
         {
             float distance = ArrowLength() + PinDistanceLimit;
 
-            FistVR.Damage dmg = new FistVR.Damage();
-            dmg.Class = FistVR.Damage.DamageClass.Projectile;
+            Damage dmg = new Damage();
+            dmg.Class = Damage.DamageClass.Projectile;
             dmg.damageSize = PinThickness;
             dmg.hitNormal = -castDir;
             dmg.Source_IFF = GM.CurrentPlayerBody.GetPlayerIFF();
@@ -1017,52 +1017,52 @@ namespace GarlaTro.SpecialAmmo
             bool hitWall = false;
             bool hitLimb = false;
 
-            RaycastHit win;
+            RaycastHit capsuleHit;
             // The capsule is 0.3 m long on the link's up axis, has a radius of 0.13 and reaches
             // ArrowLength + PinDistanceLimit: 0.77 + 2 = 2.77 m by default.
-            if (Physics.CapsuleCast(from, to, 0.13f, castDir, out win, distance, PinEnvironmentMask, QueryTriggerInteraction.Ignore))
+            if (Physics.CapsuleCast(from, to, 0.13f, castDir, out capsuleHit, distance, PinEnvironmentMask, QueryTriggerInteraction.Ignore))
             {
-                RaycastHit pen_again;
+                RaycastHit wallHit;
                 // The wall has to be confirmed by a ray from the hit point, triggers included. The
                 // link must not already have a FixedJoint, so a link is pinned only once. If
                 // either check fails, the shove below runs instead.
-                if (Physics.Raycast(hitPoint, castDir, out pen_again, win.distance + ArrowLength(), PinEnvironmentMask,
+                if (Physics.Raycast(hitPoint, castDir, out wallHit, capsuleHit.distance + ArrowLength(), PinEnvironmentMask,
                         QueryTriggerInteraction.Collide) && l.gameObject.GetComponent<FixedJoint>() == null)
                 {
-                    l.transform.position = l.transform.position + win.distance * castDir;   // pin it to the wall
-                    PlaceTip(pen_again.point + castDir * 0.05f);
+                    l.transform.position = l.transform.position + capsuleHit.distance * castDir;   // pin it to the wall
+                    PlaceTip(wallHit.point + castDir * 0.05f);
                     // With no connected body, the joint holds the link in place in the world.
                     m_pinJoint = l.gameObject.AddComponent<FixedJoint>();
                     l.S.KillSosig();
                     transform.SetParent(l.transform);
-                    dmg.point += win.distance * castDir;
+                    dmg.point += capsuleHit.distance * castDir;
                     hitWall = true;
-                    if (pen_again.collider != null) m_pinWall = pen_again.collider.transform;
+                    if (wallHit.collider != null) m_pinWall = wallHit.collider.transform;
                     DamageSosigSafely(l, dmg, l);
                 }
             }
-            else if (Physics.CapsuleCast(from, to, 0.13f, castDir, out win, distance, PinAgentMask,
+            else if (Physics.CapsuleCast(from, to, 0.13f, castDir, out capsuleHit, distance, PinAgentMask,
                          QueryTriggerInteraction.Ignore) && l.gameObject.GetComponent<FixedJoint>() == null)
             {
                 Ray ray = new Ray(hitPoint, castDir);
-                RaycastHit[] another = Physics.RaycastAll(ray, win.distance + ArrowLength(), PinAgentMask, QueryTriggerInteraction.Collide);
-                for (int k = 0; k < another.Length; k++)
+                RaycastHit[] rayHits = Physics.RaycastAll(ray, capsuleHit.distance + ArrowLength(), PinAgentMask, QueryTriggerInteraction.Collide);
+                for (int k = 0; k < rayHits.Length; k++)
                 {
-                    if (another[k].collider.attachedRigidbody == null) continue;
-                    FistVR.SosigLink link = another[k].collider.attachedRigidbody.gameObject.GetComponent<FistVR.SosigLink>();
+                    if (rayHits[k].collider.attachedRigidbody == null) continue;
+                    SosigLink link = rayHits[k].collider.attachedRigidbody.gameObject.GetComponent<SosigLink>();
                     // Colliders without a Rigidbody and the pinned link itself are skipped. The
                     // first other link in the result is joined, and both sosigs are killed.
                     if (link == null || link == l) continue;
 
                     PlaceTip(hitPoint + castDir * PinDepth(speed, castDir, hitPoint, l));
                     transform.SetParent(l.transform);
-                    l.transform.position = l.transform.position + win.distance * castDir;
+                    l.transform.position = l.transform.position + capsuleHit.distance * castDir;
                     FixedJoint joint = l.gameObject.AddComponent<FixedJoint>();
                     joint.connectedBody = link.R;
                     m_pinJoint = joint;
                     l.S.KillSosig();
                     link.S.KillSosig();
-                    dmg.point += another[k].distance * castDir;
+                    dmg.point += rayHits[k].distance * castDir;
                     hitLimb = true;
                     DamageSosigSafely(l, dmg, l);
                     DamageSosigSafely(link, dmg, link);
@@ -1077,15 +1077,15 @@ namespace GarlaTro.SpecialAmmo
                 PlaceTip(hitPoint + castDir * PinDepth(speed, castDir, hitPoint, l));
                 transform.SetParent(l.transform);
                 DamageSosigSafely(l, dmg, l);
-                if (l.S.BodyState != FistVR.Sosig.SosigBodyState.Dead) l.S.KillSosig();
+                if (l.S.BodyState != Sosig.SosigBodyState.Dead) l.S.KillSosig();
                 l.R.AddForceAtPosition(castDir * PinShoveImpulse, hitPoint, ForceMode.Impulse);
             }
         }
 
         /// <summary>How deep the tip buries into a pinned sosig link.</summary>
-        float PinDepth(float speed, Vector3 castDir, Vector3 hitPoint, FistVR.SosigLink l)
+        float PinDepth(float speed, Vector3 castDir, Vector3 hitPoint, SosigLink l)
         {
-            bool through; Vector3 exitPoint; FistVR.SosigLink exitLink;
+            bool through; Vector3 exitPoint; SosigLink exitLink;
             return SosigPenetration(speed, castDir, hitPoint, l, out through, out exitPoint, out exitLink);
         }
 
@@ -1124,7 +1124,7 @@ namespace GarlaTro.SpecialAmmo
         }
 
         /// <summary>Puts the swapped colliders back on their own layers.</summary>
-        void ReleaseStuckJoint()
+        void RestoreColliderLayers()
         {
             for (int i = 0; i < m_layerSwapped.Count; i++)
             {
@@ -1178,7 +1178,7 @@ namespace GarlaTro.SpecialAmmo
             m_anchor.OnAnchorDestroyed += OnAnchorDestroyed;
         }
 
-        #region Models
+        #region Explosion
 
         static void SpawnExplosion(GameObject p, Vector3 at, int iff)
         {
