@@ -277,7 +277,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
         // Age tolerance: at dt 1/60 this is 0.05 + 0.0333, about 0.083 s.
         float maxAge = 0.05f + CryEditClock.Dt * 2f;
         int best = -1;
-        float bestPos = float.MaxValue;
+        float bestDistSq = float.MaxValue;
         for (int ip = 0; ip < _parentCount; ip++)
         {
             // unique pairing: a parent particle may anchor exactly one child.
@@ -286,7 +286,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             if (Mathf.Abs(pp.startLifetime - pp.remainingLifetime - childAge) > maxAge) continue;
             if (pp.velocity.sqrMagnitude < 1e-6f) continue;
             float d = (pp.position - pos).sqrMagnitude;
-            if (d < bestPos) { bestPos = d; best = ip; }
+            if (d < bestDistSq) { bestDistSq = d; best = ip; }
         }
         if (best < 0) return false;
         if (ParentFrameUnique) _parentTaken[best] = true;
@@ -462,7 +462,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
         // vortex targets into the system's space.
         bool psLocal = Ps.main.simulationSpace != ParticleSystemSimulationSpace.World;
         bool aligned = false;
-        float aPos = 0f;
+        float alignAngle = 0f;
         Camera aligner = HasAlignRotation ? ResolveViewerCamera() : null;
         if (aligner != null)
         {
@@ -477,7 +477,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                 // Vector3.Angle is unsigned, from 0 to 180. The cross product's side of the
                 // forward axis supplies the sign.
                 float sign = Mathf.Sign(Vector3.Dot(at.forward, Vector3.Cross(at.up, ap)));
-                aPos = ang * sign;
+                alignAngle = ang * sign;
                 aligned = true;
             }
         }
@@ -556,10 +556,10 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 // One draw per particle is shared by every compass and cone entry. Their
                 // SpeedRandomCurve lookups therefore use the same random value.
-                float cancelRand = UnityEngine.Random.value;
+                float sharedRand = UnityEngine.Random.value;
                 if (hasCompass)
                     for (int k = 0; k < CompassEntries.Length; k++)
-                        vel += CompassVelocity(CompassEntries[k], k, sf, spawnRot, cancelRand);
+                        vel += CompassVelocity(CompassEntries[k], k, sf, spawnRot, sharedRand);
 
                 if (hasRadial)
                     for (int k = 0; k < RadialVelocities.Length; k++)
@@ -567,11 +567,11 @@ public class ParticleAffectorCoordinator : MonoBehaviour
 
                 if (hasCone)
                     for (int k = 0; k < ConeEntries.Length; k++)
-                        vel += ConeVelocity(ConeEntries[k], k, sf, spawnRot, cancelRand);
+                        vel += ConeVelocity(ConeEntries[k], k, sf, spawnRot, sharedRand);
             }
 
             // Per-frame acceleration from uniform accel and gravity.
-            Vector3 drag = Vector3.zero;
+            Vector3 acceleration = Vector3.zero;
             // Uniform accel, optionally scaled over normalized age.
             if (HasUniformAccel)
             {
@@ -584,7 +584,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     float t = sl > 0f ? Mathf.Clamp01(1f - buffer[i].remainingLifetime / sl) : 0f;
                     accelFactor = UniformAccelCurve.Evaluate(t);
                 }
-                drag += UniformAccel * accelFactor;
+                acceleration += UniformAccel * accelFactor;
             }
 
             if (hasGravity)
@@ -620,7 +620,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     if (d2 > 1e-8f)
                     {
                         float accel = g.Accel / (1f + decayEv * d2);
-                        drag += attract.normalized * accel;
+                        acceleration += attract.normalized * accel;
                     }
                 }
             }
@@ -637,8 +637,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                     Vector3 axisWorld = emitRot * dirWorld;
                     if (psLocal) { point = transform.InverseTransformPoint(point); axisWorld = _inverseShapeAim * dirWorld; }
                     float decay = v.Decay > 0f ? 1f / (v.Decay * v.Decay) : 0f;
-                    Vector3 v2ov = pos - point;
-                    Vector3 ax = axisWorld * Vector3.Dot(axisWorld, v2ov);
+                    Vector3 offset = pos - point;
+                    Vector3 ax = axisWorld * Vector3.Dot(axisWorld, offset);
                     Vector3 axPoint = point + ax;
                     Vector3 d = axPoint - pos;
                     float d2 = d.sqrMagnitude;
@@ -675,15 +675,15 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                 effDrag = vortDrag; // strongest vortex drag
             }
 
-            if (effDrag > 0f || drag.sqrMagnitude > 0f)
+            if (effDrag > 0f || acceleration.sqrMagnitude > 0f)
             {
                 // Integrate the acceleration with exponential drag toward the vortex field velocity.
                 Vector3 V = vel;
-                // Drag relaxes velocity toward vortTarget + drag / effDrag, and A is the starting
-                // rate of change. Both weights come from the exact solution of dv/dt = drag +
+                // Drag relaxes velocity toward vortTarget + acceleration / effDrag, and A is the starting
+                // rate of change. Both weights come from the exact solution of dv/dt = acceleration +
                 // (vortTarget - v) * effDrag over dt. Example: effDrag 2 and dt 0.05 give h 0.1,
                 // wV about 0.9516 and wA about 0.4837.
-                Vector3 A = drag + (vortTarget - V) * effDrag;
+                Vector3 A = acceleration + (vortTarget - V) * effDrag;
                 float h = effDrag * dt;
                 float wV, wA;
                 if (h > 1e-6f)
@@ -729,7 +729,7 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             }
 
             // Degrees around the view axis; this overwrites any rotation Unity set.
-            if (aligned) buffer[i].rotation = aPos;
+            if (aligned) buffer[i].rotation = alignAngle;
 
             if (HasFacingFade && viewer != null)
             {
@@ -744,26 +744,26 @@ public class ParticleAffectorCoordinator : MonoBehaviour
                 }
                 Vector3 v = psLocal ? transform.TransformDirection(vel) : vel;
                 Vector3 pw = psLocal ? transform.TransformPoint(pos) : pos;
-                float sp_ = v.magnitude;
+                float speed = v.magnitude;
                 // Without a defined velocity direction, the particle is treated as seen side-on.
-                float cosv = 1f; // stationary: no facing term (undefined direction)
-                if (sp_ > 0.001f)
+                float sinAngle = 1f; // stationary: no facing term (undefined direction)
+                if (speed > 0.001f)
                 {
                     Vector3 toParticle = pw - viewer.transform.position;
                     float dist = toParticle.magnitude;
                     if (dist > 0.0001f)
                     {
-                        float cos = Mathf.Abs(Vector3.Dot(v / sp_, toParticle / dist));
-                        // cosv is the sine of the angle between the velocity and the line of
+                        float cos = Mathf.Abs(Vector3.Dot(v / speed, toParticle / dist));
+                        // sinAngle is the sine of the angle between the velocity and the line of
                         // sight. It is 1 when moving across the view and 0 when moving straight
                         // toward or away. At 60 degrees it is about 0.866.
-                        cosv = Mathf.Sqrt(Mathf.Max(0f, 1f - cos * cos));
+                        sinAngle = Mathf.Sqrt(Mathf.Max(0f, 1f - cos * cos));
                     }
                 }
                 float sizeMul = FacingSizeCurve != null && FacingSizeCurve.length > 0
-                    ? Mathf.Max(0f, FacingSizeCurve.Evaluate(cosv)) : 1f;
+                    ? Mathf.Max(0f, FacingSizeCurve.Evaluate(sinAngle)) : 1f;
                 float alphaMul = FacingOpacityCurve != null && FacingOpacityCurve.length > 0
-                    ? Mathf.Clamp01(FacingOpacityCurve.Evaluate(cosv)) : 1f;
+                    ? Mathf.Clamp01(FacingOpacityCurve.Evaluate(sinAngle)) : 1f;
                 buffer[i].startSize = fb.x * sizeMul;
                 Color32 c0 = buffer[i].startColor;
                 c0.a = (byte)Mathf.Clamp(Mathf.RoundToInt(fb.y * alphaMul), 0, 255);
@@ -905,8 +905,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             string[] tv = pts[i].Split(',');
             // The invariant culture makes "0.5" parse the same on every locale. A key without a
             // comma or a bad number throws.
-            float t = float.Parse(tv[0], System.Globalization.CultureInfo.InvariantCulture);
-            float v = float.Parse(tv[1], System.Globalization.CultureInfo.InvariantCulture);
+            float t = float.Parse(tv[0], CultureInfo.InvariantCulture);
+            float v = float.Parse(tv[1], CultureInfo.InvariantCulture);
             keys[i] = new Keyframe(t, v);
         }
         return new AnimationCurve(keys);
@@ -948,8 +948,8 @@ public class ParticleAffectorCoordinator : MonoBehaviour
             for (int i = 0; i < pts.Length; i++)
             {
                 string[] tv = pts[i].Split(',');
-                t[i] = float.Parse(tv[0], System.Globalization.CultureInfo.InvariantCulture);
-                v[i] = float.Parse(tv[1], System.Globalization.CultureInfo.InvariantCulture);
+                t[i] = float.Parse(tv[0], CultureInfo.InvariantCulture);
+                v[i] = float.Parse(tv[1], CultureInfo.InvariantCulture);
             }
         }
 
