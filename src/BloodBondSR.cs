@@ -7,14 +7,13 @@ public class BloodBondSR : MonoBehaviour
 
     private void Awake()
     {
-        string restoredName = RESTORED_NAME;
-        gameObject.name = restoredName;
+        gameObject.name = RESTORED_NAME;
 
         // Colliders on child GameObjects carry the same name.
         Collider[] cols = GetComponentsInChildren<Collider>(true);
         for (int i = 0; i < cols.Length; i++)
         {
-            cols[i].gameObject.name = restoredName;
+            cols[i].gameObject.name = RESTORED_NAME;
         }
     }
 }

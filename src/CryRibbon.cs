@@ -73,7 +73,7 @@ public class CryRibbon : MonoBehaviour
 
     private readonly List<ParentSlot> m_parents = new List<ParentSlot>();
     private readonly Dictionary<uint, int> m_parentIndex = new Dictionary<uint, int>();
-    private readonly Dictionary<uint, SeedInfo> m_vertSlot = new Dictionary<uint, SeedInfo>();
+    private readonly Dictionary<uint, SeedInfo> m_seedSlot = new Dictionary<uint, SeedInfo>();
     private readonly Dictionary<uint, int> m_seedFirstFrame = new Dictionary<uint, int>();
     private readonly List<uint> m_prune = new List<uint>();
     private readonly Dictionary<int, int> m_slotBirthCount = new Dictionary<int, int>();
@@ -139,7 +139,7 @@ public class CryRibbon : MonoBehaviour
         m_parents.Clear();
         m_parentIndex.Clear();
         m_freeSlots.Clear();
-        m_vertSlot.Clear();
+        m_seedSlot.Clear();
         m_seedFirstFrame.Clear();
         m_slotBirthCount.Clear();
         if (OwnPs == null)
@@ -273,7 +273,7 @@ public class CryRibbon : MonoBehaviour
         if (m_parents.Count < k_slotRecycleThreshold)
             return;
         m_slotRefs.Clear();
-        foreach (KeyValuePair<uint, SeedInfo> entry in m_vertSlot)
+        foreach (KeyValuePair<uint, SeedInfo> entry in m_seedSlot)
             m_slotRefs[entry.Value.Slot] = 1;
         for (int i = 0; i < m_parents.Count; i++)
         {
@@ -321,7 +321,7 @@ public class CryRibbon : MonoBehaviour
             uint seed = m_ownBuf[i].randomSeed;
             // A particle's slot and fraction are fixed at first assignment, so only unassigned
             // seeds are matched.
-            if (m_vertSlot.ContainsKey(seed))
+            if (m_seedSlot.ContainsKey(seed))
                 continue;
             if (!m_seedFirstFrame.ContainsKey(seed))
                 m_seedFirstFrame[seed] = frame;
@@ -392,9 +392,9 @@ public class CryRibbon : MonoBehaviour
             // Fraction = births / (total − 1), with total at least 2. With PerParentTotal 5,
             // births 0 to 4 give 0, 0.25, 0.5, 0.75 and 1; later births clamp to 1.
             int total = Mathf.Max(2, PerParentTotal);
-            info.Fraction = Mathf.Clamp01((float)births / (float)(total - 1));
+            info.Fraction = Mathf.Clamp01((float)births / (total - 1));
             m_slotBirthCount[info.Slot] = births + 1;
-            m_vertSlot[seed] = info;
+            m_seedSlot[seed] = info;
         }
 
         // forget particles that are gone
@@ -410,7 +410,7 @@ public class CryRibbon : MonoBehaviour
         }
         for (int i = 0; i < m_prune.Count; i++)
         {
-            m_vertSlot.Remove(m_prune[i]);
+            m_seedSlot.Remove(m_prune[i]);
             m_seedFirstFrame.Remove(m_prune[i]);
         }
 
@@ -420,7 +420,7 @@ public class CryRibbon : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             SeedInfo info;
-            if (!m_vertSlot.TryGetValue(m_ownBuf[i].randomSeed, out info))
+            if (!m_seedSlot.TryGetValue(m_ownBuf[i].randomSeed, out info))
                 continue;
             int group;
             if (!m_groupIndex.TryGetValue(info.Slot, out group))
@@ -488,7 +488,7 @@ public class CryRibbon : MonoBehaviour
             m_posBuf[i] = ToWorldPoint(OwnPs, m_ownBuf[index].position);
             SeedInfo info;
             float fraction = 0f;
-            if (m_vertSlot.TryGetValue(m_ownBuf[index].randomSeed, out info))
+            if (m_seedSlot.TryGetValue(m_ownBuf[index].randomSeed, out info))
                 fraction = info.Fraction;
             m_fracBuf[i] = fraction;
             float lifetime = m_ownBuf[index].startLifetime;

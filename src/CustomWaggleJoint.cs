@@ -68,11 +68,11 @@ public class CustomWaggleJoint : MonoBehaviour
 		float deltaTime = Time.deltaTime;
         Transform pivotPoint = transform;
         Vector3 acceleration = Physics.gravity * gravityScale;
-        Vector3 _particlePos = this.particlePos;
+        Vector3 previousPos = this.particlePos;
         // damping is the fraction of speed lost per second, independent of frame rate: 0.5 halves
         // speed each second, and 1 stops it.
         Vector3 newVel = particleVel * Mathf.Pow(1f - damping, deltaTime) + acceleration * deltaTime; //update velocity
-        Vector3 tentativePosition = _particlePos + newVel * deltaTime; //update position from velocity
+        Vector3 tentativePosition = previousPos + newVel * deltaTime; //update position from velocity
         Vector3 hingeAxis = pivotPoint.TransformDirection(rotationAxis.normalized); //this should be left/right pointing axis
         Vector3 hingeDirection = EffectiveWaggleDir();
         if(useSpring)
@@ -84,7 +84,7 @@ public class CustomWaggleJoint : MonoBehaviour
         // Velocity is taken from the constrained move, so motion past a limit is lost rather than
         // stored. A paused frame (no time passed) keeps the velocity it had.
         if (deltaTime > 0f)
-            particleVel = (particlePos - _particlePos) / deltaTime;
+            particleVel = (particlePos - previousPos) / deltaTime;
         if (hingeGraphic != null)
             hingeGraphic.rotation = Quaternion.LookRotation(particlePos - pivotPoint.position, hingeAxis) * Quaternion.Euler(hingeGraphicRotationOffset);
     }
@@ -94,8 +94,8 @@ public class CustomWaggleJoint : MonoBehaviour
         float ang = ToHingeAngle(point, hingePivot, hingeAxis, hingeDirection);
         ang = Mathf.Clamp(ang, angleMin, angleMax);
         var quat = Quaternion.AngleAxis(ang, hingeAxis);
-        var projVet = quat * hingeDirection;
-        var projPoint = projVet * distanceLimit + hingePivot;
+        var projDir = quat * hingeDirection;
+        var projPoint = projDir * distanceLimit + hingePivot;
         return projPoint;
     }
 

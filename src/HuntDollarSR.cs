@@ -15,18 +15,17 @@ public class HuntDollarSR : MonoBehaviour
         // Wait for 3 seconds
         yield return new WaitForSeconds(3f);
 
-        string charcoalbboths = "CharcoalBriquette(Clone)";
+        string briquetteName = "CharcoalBriquette(Clone)";
 
         // Rename this object
-        gameObject.name = charcoalbboths;
-        //iterate to all the chlidren and sets their names to CharcoalBriquette
+        gameObject.name = briquetteName;
+        //iterate to all the children and sets their names to CharcoalBriquette
         Component[] components = GetComponentsInChildren<Collider>(true);
         // Inactive children are included. Only objects carrying a collider are renamed, once for
         // each collider they hold.
         for (int i = 0; i < components.Length; i++)
         {
-            Component component = components[i];
-            component.gameObject.name = charcoalbboths;
+            components[i].gameObject.name = briquetteName;
         }
     }
 }

@@ -133,8 +133,8 @@ public class StopDisableWhenDone : MonoBehaviour
         var ps = root.GetComponentsInChildren<ParticleSystem>(true);
         for (int i = 0; i < ps.Length; i++) if (!SystemDone(ps[i], 0)) return false;
         // ribbon trails must finish before their root parks too
-        var rb = root.GetComponentsInChildren<CryRibbon>(true);
-        for (int i = 0; i < rb.Length; i++) if (rb[i] != null && rb[i].IsBusy) return false;
+        var ribbons = root.GetComponentsInChildren<CryRibbon>(true);
+        for (int i = 0; i < ribbons.Length; i++) if (ribbons[i] != null && ribbons[i].IsBusy) return false;
         // active child AudioSources still playing hold the instance up
         var au = root.GetComponentsInChildren<AudioSource>(true);
         for (int i = 0; i < au.Length; i++)

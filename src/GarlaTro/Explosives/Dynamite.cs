@@ -285,7 +285,7 @@ namespace GarlaTro.Explosives
         {
             if (hasBoomed) return;
 
-            //sure the physical object reference is valid
+            //make sure the physical object reference is valid
             if (m_physicalObject == null)
             {
                 m_physicalObject = Dynamite != null ? Dynamite : GetComponentInParent<FVRPhysicalObject>();
@@ -293,7 +293,7 @@ namespace GarlaTro.Explosives
 
             bool isHeldNow = m_physicalObject != null && m_physicalObject.IsHeld;
 
-            //cetect when grabbed (release to grabbed)
+            //detect when grabbed (release to grabbed)
             if (isHeldNow && !wasHeld)
             {
                 //reset sound flag when grabbed
@@ -348,7 +348,7 @@ namespace GarlaTro.Explosives
         {
             if (hasBoomed) return;
 
-            //sure the physical object reference is valid
+            //make sure the physical object reference is valid
             if (m_physicalObject == null)
             {
                 m_physicalObject = Dynamite != null ? Dynamite : GetComponentInParent<FVRPhysicalObject>();

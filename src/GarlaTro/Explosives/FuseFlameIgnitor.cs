@@ -83,10 +83,10 @@ namespace GarlaTro.Explosives
 
                 // where the flame meets the contact surface; the damage needs a direction
                 var surface = c.ClosestPointOnBounds(center);
-                Vector3 n2 = center - surface;
+                Vector3 normal = center - surface;
                 // When the flame point sits inside the bounds the offset is zero, and up is used
                 // as the direction instead.
-                n2 = n2.sqrMagnitude > 1e-10f ? n2.normalized : Vector3.up;
+                normal = normal.sqrMagnitude > 1e-10f ? normal.normalized : Vector3.up;
 
                 // One Damage object is reused, and every field it sets is rewritten for each
                 // contact.
@@ -94,8 +94,8 @@ namespace GarlaTro.Explosives
                 m_damage.Dam_Thermal = ThermalDamage;
                 m_damage.Dam_TotalEnergetic = ThermalDamage;
                 m_damage.point = surface;
-                m_damage.hitNormal = n2;
-                m_damage.strikeDir = -n2;
+                m_damage.hitNormal = normal;
+                m_damage.strikeDir = -normal;
 
                 contact.Damage(m_damage);
                 // Each contact handed fire is counted, so two segments of one fuse both count if
