@@ -84,7 +84,7 @@ public class ArrowTests : SceneTest
         return s;
     }
 
-    // ---- J31 on the string ---------------------------------------------------
+    // ---- on the string ---------------------------------------------------
 
     [Fact]
     public void Arrow_nocked_is_held_kinematic_and_spent_and_released_or_grabbed_tells_the_holder()
@@ -138,7 +138,7 @@ public class ArrowTests : SceneTest
         Assert.False(Physics.GetIgnoreCollision(arrow.GetComponent<Collider>(), grip));
     }
 
-    // ---- J32 flight ----------------------------------------------------------
+    // ---- flight ----------------------------------------------------------
 
     [Fact]
     public void Arrow_flight_drag_gravity_and_nose_alignment()
@@ -158,7 +158,7 @@ public class ArrowTests : SceneTest
         Assert.True(slow.IsLoose);
     }
 
-    // ---- J33 geometry --------------------------------------------------------
+    // ---- geometry --------------------------------------------------------
 
     [Fact]
     public void Arrow_sticks_into_a_wall_at_a_speed_depth_and_stays_under_it()
@@ -230,7 +230,7 @@ public class ArrowTests : SceneTest
         Assert.Equal(40f * 0.85f * 0.85f * 0.85f, arrow.RootRigidbody.velocity.magnitude, 2);
     }
 
-    // ---- J34 damage ----------------------------------------------------------
+    // ---- damage ----------------------------------------------------------
 
     [Fact]
     public void Arrow_damage_is_energy_based_with_sneak_attack_knockback_and_push()
@@ -303,7 +303,7 @@ public class ArrowTests : SceneTest
         Assert.Equal(Sosig.SosigBodyState.Dead, zombie.BodyState);
     }
 
-    // ---- J35 sosig penetration -----------------------------------------------
+    // ---- sosig penetration -----------------------------------------------
 
     [Fact]
     public void Arrow_in_a_sosig_sinks_by_energy_and_bleeds()
@@ -357,7 +357,7 @@ public class ArrowTests : SceneTest
         Assert.Null(arrow.transform.parent);
     }
 
-    // ---- J36 pin, J37 anchor lost --------------------------------------------
+    // ---- pin, anchor lost --------------------------------------------
 
     [Fact]
     public void Arrow_pins_a_sosig_to_the_wall_behind_it()
@@ -421,7 +421,7 @@ public class ArrowTests : SceneTest
         Assert.Equal(0, arrow.gameObject.layer);
     }
 
-    // ---- J38 explosive payload -----------------------------------------------
+    // ---- explosive payload -----------------------------------------------
 
     [Fact]
     public void Arrow_payload_lights_its_fuse_on_a_hit_and_explodes_with_the_players_iff()

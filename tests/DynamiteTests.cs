@@ -30,7 +30,7 @@ public class DynamiteTests : SceneTest
     private static Damage Hit(Damage.DamageClass cls, float blunt = 0f, float thermal = 0f, float kinetic = -1f) =>
         new Damage { Class = cls, Dam_Blunt = blunt, Dam_Thermal = thermal, Dam_TotalKinetic = kinetic < 0f ? blunt : kinetic };
 
-    // ---- J6 CooldownSound --------------------------------------------------
+    // ---- CooldownSound --------------------------------------------------
 
     private static (ClosedBoltWeapon, CooldownSound) Gun()
     {
@@ -95,7 +95,7 @@ public class DynamiteTests : SceneTest
         Assert.Contains("Weapon reference is missing", log.ToString());
     }
 
-    // ---- J23 burn ------------------------------------------------------------
+    // ---- burn ------------------------------------------------------------
 
     [Fact]
     public void Dynamite_burns_over_BurnSeconds_moving_the_fire_and_dissolving_the_fuse()
@@ -127,7 +127,7 @@ public class DynamiteTests : SceneTest
         Assert.True(fuse.HasExploded);
     }
 
-    // ---- J24 damage sensitivity --------------------------------------------
+    // ---- damage sensitivity --------------------------------------------
 
     [Fact]
     public void Dynamite_with_sensitivity_off_lights_as_vanilla()
@@ -198,7 +198,7 @@ public class DynamiteTests : SceneTest
         Assert.Equal(40f, bundled.ToughnessRemaining);
     }
 
-    // ---- J25 cook-off ------------------------------------------------------
+    // ---- cook-off ------------------------------------------------------
 
     [Fact]
     public void Dynamite_cooks_off_after_heavy_damage_and_sooner_when_hit_again()
@@ -227,7 +227,7 @@ public class DynamiteTests : SceneTest
         Assert.False(light.HasExploded);
     }
 
-    // ---- J26 fast throw ------------------------------------------------------
+    // ---- fast throw ------------------------------------------------------
 
     [Fact]
     public void Dynamite_fast_throw_plays_one_clip_per_throw_within_the_window()
@@ -255,7 +255,7 @@ public class DynamiteTests : SceneTest
         Assert.Single(src.Played);
     }
 
-    // ---- J27 DynamiteItem, J28 DynamiteFuseContact ---------------------------
+    // ---- DynamiteItem, DynamiteFuseContact ---------------------------
 
     [Fact]
     public void DynamiteItem_lights_from_HeatStartF_on_heat_or_hard_hits_never_in_a_quickbelt()
@@ -293,7 +293,7 @@ public class DynamiteTests : SceneTest
         Assert.True(other.HasExploded);
     }
 
-    // ---- J29 impact sensor, J30 flame ignitor --------------------------------
+    // ---- impact sensor, flame ignitor --------------------------------
 
     private static Dynamite Dropped(float x, float speed)
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 public class EffectsTests : SceneTest
 {
-    // ---- J1 AudioStopWhenDone ----------------------------------------------
+    // ---- AudioStopWhenDone ----------------------------------------------
 
     private static (AudioSource, AudioStopWhenDone) LoopWithStop(float duration, float delay, bool loop = true)
     {
@@ -55,7 +55,7 @@ public class EffectsTests : SceneTest
         Assert.Empty(src.Played);
     }
 
-    // ---- J2 AutoDestructWhenDone -------------------------------------------
+    // ---- AutoDestructWhenDone -------------------------------------------
 
     [Fact]
     public void AutoDestructWhenDone_destroys_once_particles_and_sounds_below_are_done()
@@ -75,7 +75,7 @@ public class EffectsTests : SceneTest
         Assert.True(blast == null);
     }
 
-    // ---- J7 CryErosionDriver -----------------------------------------------
+    // ---- CryErosionDriver -----------------------------------------------
 
     [Fact]
     public void CryErosionDriver_burns_over_time_hides_and_restores()
@@ -101,7 +101,7 @@ public class EffectsTests : SceneTest
         Assert.True(rend.enabled);
     }
 
-    // ---- J8 CryRibbon ------------------------------------------------------
+    // ---- CryRibbon ------------------------------------------------------
 
     private static (CryRibbon, ParticleSystem own, ParticleSystem parent) Ribbon()
     {
@@ -170,7 +170,7 @@ public class EffectsTests : SceneTest
         Assert.Equal(10, Graphics.DrawCalls.Single().mesh.vertices.Length);
     }
 
-    // ---- J11 ExplosionLightFade, J12 FireLightFlicker ------------------------
+    // ---- ExplosionLightFade, FireLightFlicker ------------------------
 
     [Fact]
     public void ExplosionLightFade_waits_fades_by_curve_then_switches_off()
@@ -225,7 +225,7 @@ public class EffectsTests : SceneTest
         Assert.True(seen.Zip(seen.Skip(1), (a, b) => Mathf.Abs(a - b)).Max() < 0.3f);
     }
 
-    // ---- J17 PlayOnEnable, J18 PlayRandomSoundOnSpawn, J20 SpawnDurationRuntime ----
+    // ---- PlayOnEnable, PlayRandomSoundOnSpawn, SpawnDurationRuntime ----
 
     [Fact]
     public void PlayOnEnable_plays_the_system_whenever_the_object_is_activated()
